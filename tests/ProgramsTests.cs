@@ -1,0 +1,82 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+// Message boxes take keys from the focus, so the programs are run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace tests
+{
+    public class ProgramsTests
+    {
+        static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+
+        // Runs a command, or a kit exe under Mono, and sends Escape about once a second while it
+        // runs: Cancel in a Retry/Cancel box, and it closes an OK box.
+        static int Run(string dir, string command, string args, string home = null)
+        {
+            if (command.EndsWith(".exe"))
+            {
+                args = Quote(Path.Combine(Bin, command)) + " " + args;
+                command = "mono";
+            }
+            ProcessStartInfo start = new ProcessStartInfo(command, args) { UseShellExecute = false, WorkingDirectory = dir };
+            if (home != null)
+                start.EnvironmentVariables["HOME"] = home;
+            using (Process p = Process.Start(start))
+            {
+                while (!p.WaitForExit(1000))
+                    Process.Start("xdotool", "key Escape").WaitForExit();
+                return p.ExitCode;
+            }
+        }
+
+        static string Quote(string s)
+        {
+            return "\"" + s + "\"";
+        }
+
+        static string NewDir()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        }
+
+        static void Zip(string path, params (string Name, byte[] Data)[] entries)
+        {
+            using (ZipArchive archive = new ZipArchive(File.Create(path), ZipArchiveMode.Create))
+                foreach (var entry in entries)
+                    using (Stream s = archive.CreateEntry(entry.Name).Open())
+                        s.Write(entry.Data, 0, entry.Data.Length);
+        }
+
+        static byte[] Bytes(string text)
+        {
+            return Encoding.UTF8.GetBytes(text);
+        }
+
+        [Fact]
+        public void ExtractorUnpacksOverTheOldFiles()
+        {
+            string dir = NewDir(), zip = Path.Combine(NewDir(), "u.zip");
+            File.WriteAllText(Path.Combine(dir, "a.txt"), "old");
+            Zip(zip, ("a.txt", Bytes("new")), ("sub/b.txt", Bytes("b")));
+            Assert.Equal(0, Run(dir, "extractor.exe", Quote(zip) + " " + Quote(dir)));
+            Assert.Equal("new", File.ReadAllText(Path.Combine(dir, "a.txt")));
+            Assert.Equal("b", File.ReadAllText(Path.Combine(dir, "sub", "b.txt")));
+            Assert.Equal(2, Run(dir, "extractor.exe", Quote(zip)));
+        }
+
+        [Fact]
+        public void ExtractorWritesNothingOutsideTheFolder()
+        {
+            string root = NewDir(), dir = Directory.CreateDirectory(Path.Combine(root, "pos")).FullName, zip = Path.Combine(root, "u.zip");
+            Zip(zip, ("../evil.txt", Bytes("x")));
+            Assert.Equal(1, Run(dir, "extractor.exe", Quote(zip) + " " + Quote(dir)));
+            Assert.False(File.Exists(Path.Combine(root, "evil.txt")));
+        }
+    }
+}
