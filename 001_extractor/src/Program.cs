@@ -73,7 +73,7 @@ namespace extractor
                         bool result;
                         try
                         {
-                            result = true;
+                            result = CheckSign(temp_path);
                         }
                         catch (CryptographicException cex)
                         {
