@@ -58,6 +58,25 @@ namespace tests
             return Encoding.UTF8.GetBytes(text);
         }
 
+        // An install folder with the extractor and the pos.exe stand-in, as the updater expects.
+        static string InstallFolder()
+        {
+            string dir = NewDir();
+            foreach (string exe in new[] { "extractor.exe", "pos.exe" })
+                File.Copy(Path.Combine(Bin, exe), Path.Combine(dir, exe));
+            return dir;
+        }
+
+        // The updater does not wait for pos.exe, so its log is awaited.
+        static string[] PosLog(string dir)
+        {
+            string log = Path.Combine(dir, "pos.log");
+            for (int i = 0; i < 100 && !File.Exists(log); i++)
+                Thread.Sleep(100);
+            Thread.Sleep(500);
+            return File.ReadAllLines(log);
+        }
+
         [Fact]
         public void ExtractorUnpacksOverTheOldFiles()
         {
@@ -94,6 +113,26 @@ namespace tests
             Assert.Equal(0, Run(home, "certmgr", "-add -c Trust c.crt", home));
             Assert.Equal(0, Run(dir, "extractor.exe", Quote(zip) + " " + Quote(dir), home));
             Assert.Equal(File.ReadAllBytes(signed), File.ReadAllBytes(Path.Combine(dir, "pos.exe")));
+        }
+
+        [Fact]
+        public void UpdaterUnpacksThenRestartsPosWithItsArguments()
+        {
+            string dir = InstallFolder();
+            Zip(Path.Combine(dir, "update.zip"), ("a.txt", Bytes("new")));
+            Assert.Equal(0, Run(dir, "updater.exe", "update.zip . --user \"Jan Kowalski\""));
+            Assert.Equal("new", File.ReadAllText(Path.Combine(dir, "a.txt")));
+            Assert.Equal(new[] { "--user", "Jan Kowalski" }, PosLog(dir));
+        }
+
+        [Fact]
+        public void UpdaterRestartsPosAfterAFailedUpdateButNotWithOneArgument()
+        {
+            string dir = InstallFolder();
+            Assert.Equal(0, Run(dir, "updater.exe", "missing.zip"));
+            Assert.False(File.Exists(Path.Combine(dir, "pos.log")));
+            Assert.Equal(0, Run(dir, "updater.exe", "missing.zip ."));
+            Assert.Empty(PosLog(dir));
         }
     }
 }

@@ -27,9 +27,9 @@ namespace updater
             StringBuilder sb = new StringBuilder();
             for (int i = 2; i < args.Length; i++)
             {
-                // Each extra argument gets a trailing space and no quotes, so an argument
-                // containing spaces reaches pos.exe as several.
-                sb.Append(args[i]).Append(" ");
+                // Each extra argument is quoted and followed by a space, so an argument
+                // containing spaces reaches pos.exe as one.
+                sb.AppendFormat("\"{0}\" ", args[i]);
             }
 
             additionalArgs = sb.ToString();
