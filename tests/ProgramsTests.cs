@@ -105,10 +105,11 @@ namespace tests
             Assert.Equal(0, Run(home, "openssl", "req -x509 -newkey rsa:2048 -nodes -keyout k.pem -out c.crt -days 2 -subj \"/O=Example Vendor SA/OU=vendor.example/CN=test\""));
             Assert.Equal(0, Run(home, "osslsigncode", "sign -certs c.crt -key k.pem -in " + Quote(Path.Combine(Bin, "pos.exe")) + " -out pos.exe"));
             File.WriteAllText(Path.Combine(dir, "pos.exe"), "old");
-            Zip(zip, ("pos.exe", File.ReadAllBytes(signed)));
+            Zip(zip, ("pos.exe", File.ReadAllBytes(signed)), ("other.EXE", File.ReadAllBytes(signed)));
             Assert.Equal(0, Run(dir, "extractor.exe", Quote(zip) + " " + Quote(dir), home));
             Assert.Equal("old", File.ReadAllText(Path.Combine(dir, "pos.exe")));
             Assert.False(File.Exists(Path.Combine(dir, "temp.exe")));
+            Assert.False(File.Exists(Path.Combine(dir, "other.EXE")));
 
             Assert.Equal(0, Run(home, "certmgr", "-add -c Trust c.crt", home));
             Assert.Equal(0, Run(dir, "extractor.exe", Quote(zip) + " " + Quote(dir), home));

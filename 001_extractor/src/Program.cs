@@ -49,51 +49,53 @@ namespace extractor
 
         public static void ExtractToDirectory(string zipPath, string destinationDirectoryName)
         {
-            ZipArchive archive = ZipFile.OpenRead(zipPath);
-            string temp_path = Path.Combine(destinationDirectoryName, "temp.exe");
-            string basePath = Path.GetFullPath(string.IsNullOrEmpty(destinationDirectoryName) ? "." : destinationDirectoryName);
-            if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
-                basePath += Path.DirectorySeparatorChar;
-            foreach (ZipArchiveEntry file in archive.Entries)
+            using (ZipArchive archive = ZipFile.OpenRead(zipPath))
             {
-                string completeFileName = Path.Combine(destinationDirectoryName, file.FullName);
-                string fullEntryPath = Path.GetFullPath(Path.Combine(basePath, file.FullName));
-                if (!fullEntryPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
-                    throw new IOException("Nieprawidłowa ścieżka pliku w archiwum: " + file.FullName);
-
-                string directory = Path.GetDirectoryName(completeFileName);
-
-                if (!Directory.Exists(directory))
-                    Directory.CreateDirectory(directory);
-                if (file.Name != "")
+                string temp_path = Path.Combine(destinationDirectoryName, "temp.exe");
+                string basePath = Path.GetFullPath(string.IsNullOrEmpty(destinationDirectoryName) ? "." : destinationDirectoryName);
+                if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                    basePath += Path.DirectorySeparatorChar;
+                foreach (ZipArchiveEntry file in archive.Entries)
                 {
-                    if (Path.GetExtension(completeFileName).Equals(".exe"))
+                    string completeFileName = Path.Combine(destinationDirectoryName, file.FullName);
+                    string fullEntryPath = Path.GetFullPath(Path.Combine(basePath, file.FullName));
+                    if (!fullEntryPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
+                        throw new IOException("Nieprawidłowa ścieżka pliku w archiwum: " + file.FullName);
+
+                    string directory = Path.GetDirectoryName(completeFileName);
+
+                    if (!Directory.Exists(directory))
+                        Directory.CreateDirectory(directory);
+                    if (file.Name != "")
                     {
-                        file.ExtractToFile(temp_path, true);
-                        bool result;
-                        try
+                        if (Path.GetExtension(completeFileName).Equals(".exe", StringComparison.OrdinalIgnoreCase))
                         {
-                            result = CheckSign(temp_path);
-                        }
-                        catch (CryptographicException cex)
-                        {
-                            MessageBox.Show(cex.GetType().Name + ": (2) " + cex.Message);
-                            result = false;
-                        }
-                        if (result)
-                        {
-                            if (File.Exists(completeFileName)) File.Delete(completeFileName);
-                            File.Move(temp_path, completeFileName);
+                            file.ExtractToFile(temp_path, true);
+                            bool result;
+                            try
+                            {
+                                result = CheckSign(temp_path);
+                            }
+                            catch (CryptographicException cex)
+                            {
+                                MessageBox.Show(cex.GetType().Name + ": (2) " + cex.Message);
+                                result = false;
+                            }
+                            if (result)
+                            {
+                                if (File.Exists(completeFileName)) File.Delete(completeFileName);
+                                File.Move(temp_path, completeFileName);
+                            }
+                            else
+                            {
+                                File.Delete(temp_path);
+                                MessageBox.Show("Aktualizacja zawiera plik wykonywalny, który nie został poprawnie zweryfikowany.\nSpróbuj zaktualizować ponownie. Jeśli błąd będzie występował nadal, pobierz aktualny instalator ze strony i zainstaluj program ponownie.");
+                            }
                         }
                         else
                         {
-                            File.Delete(temp_path);
-                            MessageBox.Show("Aktualizacja zawiera plik wykonywalny, który nie został poprawnie zweryfikowany.\nSpróbuj zaktualizować ponownie. Jeśli błąd będzie występował nadal, pobierz aktualny instalator ze strony i zainstaluj program ponownie.");
+                            file.ExtractToFile(completeFileName, true);
                         }
-                    }
-                    else
-                    {
-                        file.ExtractToFile(completeFileName, true);
                     }
                 }
             }
