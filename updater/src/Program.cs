@@ -1,10 +1,7 @@
 using System;
-using System.Linq;
 using System.Text;
 using System.Diagnostics;
-using System.Security.Cryptography;
 using System.Windows.Forms;
-using System.Reflection.Emit;
 
 namespace updater
 {
