@@ -27,7 +27,7 @@ namespace extractor
         {
             try
             {
-                Program.ExtractToDirectory(zipPath, ifiPath);
+                ExtractToDirectory(zipPath, ifiPath);
             }
             catch (Exception ex)
             {
@@ -104,11 +104,9 @@ namespace extractor
         public static bool CheckSign(string path)
         {
             X509Certificate2 cert = null;
-            X509Certificate X509_cert;
             try
             {
-                X509_cert = X509Certificate.CreateFromSignedFile(path);
-                cert = new X509Certificate2(X509_cert);
+                cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
             }
             catch (Exception)
             {
